@@ -40,5 +40,6 @@ namespace SDK_L3
         public static string TrafficLogServerDomain = "";
         public static int LogServerPort = 0;
         public static string LogServerIp = "";
+        public static string WanIpUrl = "http://myip.ipip.net/";
     }
 }

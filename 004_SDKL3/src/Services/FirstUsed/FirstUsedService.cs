@@ -228,7 +228,7 @@ namespace SDK_L3.Services.FirstUsed
             #region 公网IP
             try
             {
-                result = WC.DownloadString("http://myip.ipip.net/");
+                result = WC.DownloadString(mDefine.WanIpUrl);
                 int focus = result.IndexOf("IP：", StringComparison.OrdinalIgnoreCase);
                 if (focus != -1)
                 {

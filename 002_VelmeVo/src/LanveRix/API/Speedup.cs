@@ -183,7 +183,7 @@ namespace LanveRix.API
             try
             {
                 // The response is ignored. The result is 1 whenever the post does not throw.
-                WebUtil.PostForWaiWan("/vni/v1/speedupStatus", param, 2).ToString();
+                WebUtil.PostForWaiWan(LanveRix.Constants.Url.BaseUrl + "/vni/v1/speedupStatus", param, 2).ToString();
                 i_result = 1;
             }
             catch { i_result = 0; }
@@ -433,7 +433,7 @@ namespace LanveRix.API
 
                 #region 加速等后续处理
                 i_Process = 80;
-                SysUtil.ExeCmd("netsh", "timeout set global user 1");
+                NaTools.Tools.sysFuns.ExeCmd("netsh", "timeout set global user 1");
                 Logger.LogInfo(0, "加速进度_90%_启动加速", null);
                 i_Process = 90;
                 // A driver start failure is handled here and never reaches the outer catch. It

@@ -10,12 +10,25 @@ namespace LanveRix.Constants
 
 		public static string BaseUrl_IP;
 
+		public static string logServerIp;
+
+		public static int logServerPort;
+
+		public static string logServerDomain;
+
+		public static string myIp;
+
 		public static string LogServerIp
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return "203.0.113.10";
+				return Url.logServerIp;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				Url.logServerIp = value;
 			}
 		}
 
@@ -24,16 +37,29 @@ namespace LanveRix.Constants
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return 10001;
+				return Url.logServerPort;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				Url.logServerPort = value;
 			}
 		}
 
+		/// <summary>
+		/// 查询本机外网IP的地址，空字符串时不查询
+		/// </summary>
 		public static string MyIp
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return "";
+				return Url.myIp;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				Url.myIp = value;
 			}
 		}
 
@@ -75,7 +101,36 @@ namespace LanveRix.Constants
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return "log.service.example";
+				return Url.logServerDomain;
+			}
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			set
+			{
+				Url.logServerDomain = value;
+			}
+		}
+
+		/// <summary>
+		/// 错误日志上传地址
+		/// </summary>
+		public static string LogError
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return "http://" + Url.LogServerDomain + "/APIV2/Log/sendError";
+			}
+		}
+
+		/// <summary>
+		/// 游戏路径日志上传地址
+		/// </summary>
+		public static string LogPath
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get
+			{
+				return "http://" + Url.LogServerDomain + "/APIV2/Log/sendPath";
 			}
 		}
 
@@ -87,6 +142,10 @@ namespace LanveRix.Constants
 			// replaces it for the whole process.
 			Url.baseUrl = "https://cf.service.example";
 			Url.BaseUrl_IP = "";
+			Url.logServerIp = "203.0.113.10";
+			Url.logServerPort = 10001;
+			Url.logServerDomain = "log.service.example";
+			Url.myIp = "";
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using LanveRix.Constants;
-using LanveRix.DataTypes;
+using NaTools.Tools;
 using LanveRix.Models;
 using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json;
@@ -63,7 +63,7 @@ namespace LanveRix.Utils
                     // encrypted record per line.
                     if (b_Encrypt)
                     {
-                        s = Encryptor.RndEncrypt(s);
+                        s = MyString.Encrypt(s);
                     }
 
                     w.Write(s + Environment.NewLine);
@@ -271,7 +271,7 @@ namespace LanveRix.Utils
             {
                 // Each record is encrypted separately and ends with a newline, so a batch is a
                 // sequence of encrypted lines.
-                infoLog.AppendLine(Encryptor.RndEncrypt(JsonConvert.SerializeObject(json)));
+                infoLog.AppendLine(MyString.Encrypt(JsonConvert.SerializeObject(json)));
             }
         }
         #endregion

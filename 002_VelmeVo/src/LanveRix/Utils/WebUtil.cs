@@ -1,7 +1,8 @@
-using SolteTia.BribetroFD;
+using static SolteTia.BribetroFD;
 using LanveRix.API;
 using LanveRix.Constants;
 using LanveRix.Models;
+using NaTools.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -47,11 +48,11 @@ namespace LanveRix.Utils
                     try
                     {
                         // Encrypted inside the loop, so each attempt builds its own body.
-                        string PostString = "data=" + Encryptor.RndEncrypt(data);
+                        string PostString = "data=" + MyString.Encrypt(data);
                         string PostUrl = "" + url;
                         Logger.LogInfo(0, $"准备上传数据: {PostUrl}, 数据内容: {data}");
                         PostString = proxy.UploadString(PostUrl, PostString);
-                        PostString = Encryptor.RndDecrypt(PostString);
+                        PostString = MyString.Decrypt(PostString);
                         Logger.LogInfo(0, $"上传成功: {PostUrl}, 返回数据: {PostString}");
                         JObject jObject = null;
                         try
@@ -92,12 +93,12 @@ namespace LanveRix.Utils
                     try
                     {
                         Logger.Log(data);
-                        string PostString = "data=" + Encryptor.RndEncrypt(data);
+                        string PostString = "data=" + MyString.Encrypt(data);
                         Logger.Log(PostString);
                         string PostUrl = ((url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) ? string.Empty : (retry == retryTimes ? Url.BaseUrl_IP : Url.BaseUrl)) + url;
                         Logger.LogInfo(0, $"准备上传数据: {PostUrl}, 数据内容: {data}");
                         PostString = proxy.UploadString(PostUrl, PostString);
-                        PostString = Encryptor.RndDecrypt(PostString);
+                        PostString = MyString.Decrypt(PostString);
                         Logger.LogInfo(0, $"上传成功: {PostUrl}, 返回数据: {PostString}");
                         JObject jObject = null;
                         try
@@ -126,7 +127,7 @@ namespace LanveRix.Utils
             try
             {
                 string PostString = "userId=" + HttpUtility.UrlEncode(UserInfo.UserId.ToString()) + "&gameId=" + HttpUtility.UrlEncode(gameId.ToString()) + "&Channel=" + HttpUtility.UrlEncode(yyId);
-                Post("online/yy/logic", PostString, 3).ToString();
+                Post("/online/yy/logic", PostString, 3).ToString();
                 return 1;
             }
             catch
@@ -147,7 +148,7 @@ namespace LanveRix.Utils
             int Register_RetryTimes = 20;
             try
             {
-                string StringServerInfoGet = Url.BaseUrl + "webclient/config";
+                string StringServerInfoGet = Url.BaseUrl + "/webclient/config";
                 string StringServerInfo = GetString(StringServerInfoGet, WebClientType.LanveRixClient);
                 // Without Code 0 in the reply, the defaults of 300 seconds and 20 entries stay in
                 // force.
@@ -194,12 +195,12 @@ namespace LanveRix.Utils
                                 // Sent only when YYUtil.IsYYOn_INT returns 3.
                                 Send_YY_Info_Now(UserInfo.CurrentGameId, YYUtil.YYChannel);
                             }
-                            int rnd = Encryptor.Rnd.Next(1, int.MaxValue);
+                            int rnd = MyString.MyRnd.Next(1, int.MaxValue);
                             // UserId is non-zero here, so this else branch handles only negative
                             // ids. It ends the loop without calling App.Logout.
                             if (UserInfo.UserId > 0)
                             {
-                                PostString = "userId=" + UserInfo.UserId + "&Mac=" + HttpUtility.UrlEncode(UserInfo.Mac) + "&BoxVersion=" + HttpUtility.UrlEncode(UserInfo.Version) + "&rnd=" + rnd + "&DownloadVersion=" + ((UserInfo.Language == DLanguage.cn) ? ("0") : "1");
+                                PostString = "userId=" + UserInfo.UserId + "&Mac=" + HttpUtility.UrlEncode(UserInfo.Mac) + "&BoxVersion=" + HttpUtility.UrlEncode(UserInfo.Version) + "&rnd=" + rnd + "&DownloadVersion=" + ((UserInfo.Language == Language.Chinese) ? ("0") : "1");
                             }
                             else
                             {
@@ -223,7 +224,7 @@ namespace LanveRix.Utils
                             }
                             try
                             {
-                                jObject = Post("online/keep.ashx", PostString, 3);
+                                jObject = Post("/online/keep.ashx", PostString, 3);
                             }
                             catch
                             {
@@ -461,7 +462,7 @@ namespace LanveRix.Utils
             string PostString = "userId=" + HttpUtility.UrlEncode(UserId.ToString()) + "&flowId=" + Speedup.GameSpeedUpFlowId + "&Mac=" + HttpUtility.UrlEncode(UserInfo.Mac) + "&reportType=" + HttpUtility.UrlEncode(reportType.ToString());
             try
             {
-                Post("online/exitForPing", PostString, 3);
+                Post("/online/exitForPing", PostString, 3);
             }
             catch
             {
@@ -481,7 +482,7 @@ namespace LanveRix.Utils
                 }
                 // WebClientType.WebClient selects the plain client; every other value selects
                 // LanveRixClient.
-                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new LanveRixClient()))
+                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new MyWebClient()))
                 {
                     proxy.Encoding = Encoding.UTF8;
                     proxy.Proxy = null;
@@ -509,7 +510,7 @@ namespace LanveRix.Utils
                 {
                     return null;
                 }
-                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new LanveRixClient()))
+                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new MyWebClient()))
                 {
                     proxy.Encoding = Encoding.UTF8;
                     proxy.Proxy = null;
@@ -537,7 +538,7 @@ namespace LanveRix.Utils
                 {
                     return string.Empty;
                 }
-                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new LanveRixClient()))
+                using (WebClient proxy = (webClientType == WebClientType.WebClient) ? ((WebClient)new System.Net.WebClient()) : ((WebClient)new MyWebClient()))
                 {
                     proxy.Encoding = Encoding.UTF8;
                     proxy.Proxy = null;
@@ -581,7 +582,7 @@ namespace LanveRix.Utils
                     int IpJ = UrlGetString.IndexOf("')", IpI, StringComparison.OrdinalIgnoreCase);
                     if (IpJ != -1)
                     {
-                        IPAddress ipAddress = IPAddress.Parse(UrlGetString.Substring(IpI + 3, IpJ - IpI - 3));
+                        IPAddress ipAddress = IPAddress.Parse(UrlGetString.Substring(IpI + 12, IpJ - IpI - 12));
                         UserInfo.Ip = ipAddress.ToString();
                     }
                 }
@@ -606,8 +607,8 @@ namespace LanveRix.Utils
             double LostWarning = 2.0;
             try
             {
-                StringServerInfo = GetString(Url.BaseUrl + "Speedup/NetworkStatusTest", WebClientType.LanveRixClient);
-                StringServerInfo = Encryptor.RndDecrypt(StringServerInfo);
+                StringServerInfo = GetString(Url.BaseUrl + "/Speedup/NetworkStatusTest", WebClientType.LanveRixClient);
+                StringServerInfo = MyString.Decrypt(StringServerInfo);
                 jObject = JObject.Parse(StringServerInfo);
                 NetworkStatusTestSleepSecond = jObject["Info"]["PingLocalUploadIntervalSecond"].Value<int>();
                 PingTimeoutRate = jObject["Info"]["PingTimeoutRate"].Value<double>();
@@ -731,6 +732,7 @@ namespace LanveRix.Utils
                                 double Delay_Main = 0.0;
                                 double Mdev_Main = 0.0;
                                 CalcLostDelayMdev(FlowGroup_Main.NetworkStatusTestPingResult, PingTimeoutMS, ref Lost_Main, ref Delay_Main, ref Mdev_Main);
+                                App.SetNetWorkInfo(Delay_BaseEntrance, Lost_Entrance, Delay_Main, Lost_Main, Delay_Local, Lost_Local, Mdev_Local);
                             }
                             if (DateTime.Now.Subtract(NetworkStatusTest_LastUploadTime).TotalSeconds > (double)NetworkStatusTestSleepSecond)
                             {
@@ -784,7 +786,7 @@ namespace LanveRix.Utils
                                             // string instead of throwing.
                                             if (UserInfo.UserId > 0)
                                             {
-                                                UploadString(Url.BaseUrl + "Speedup/uploadNetworkStatus", WebClientType.LanveRixClient, "data=" + Encryptor.RndEncrypt(StringServerInfo));
+                                                UploadString(Url.BaseUrl + "/Speedup/uploadNetworkStatus", WebClientType.LanveRixClient, "data=" + MyString.Encrypt(StringServerInfo));
                                             }
                                         }
                                     }

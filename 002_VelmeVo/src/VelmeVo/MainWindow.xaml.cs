@@ -1045,6 +1045,10 @@ namespace VelmeVo
             // since only the GamesList setter calls Notify.
             DataContext = this.ViewModel = new MainWindowViewModel(this);
             Loaded += MainWindow_Loaded;
+            // 定时检测SDK_Error的线程，关闭时由ClosingDoing结束
+            LogOutThread = new Thread(CheckErrorNow);
+            LogOutThread.IsBackground = true;
+            LogOutThread.Start();
         }
         private void CheckErrorNow()
         {
@@ -1345,7 +1349,7 @@ namespace VelmeVo
                 {
 
                     MessageWindow2.Results result = MessageWindow2.ShowDialog(this, "操作确认", "确认退出加速器？", "退出确认", "否");
-                    if (result == MessageWindow2.Results.Yes)
+                    if (result == MessageWindow2.Results.OK)
                     {
                         if (ClosingDoing(1) == 1)
                         {
@@ -1423,7 +1427,7 @@ namespace VelmeVo
                     {
                         string ProbMessage = "是否要退出加速游戏:" + info.Name + "退出将会被强制退出游戏！";
                         MessageWindow2.Results result = MessageWindow2.ShowDialog(this, "操作确认", ProbMessage, "退出确认", "否");
-                        if (result == MessageWindow2.Results.Yes)
+                        if (result == MessageWindow2.Results.OK)
                         {
                             if (mDefine.SDK_L3)
                             {
@@ -1459,7 +1463,7 @@ namespace VelmeVo
         private void LogOut()
 		{
 			MessageWindow2.Results result = MessageWindow2.ShowDialog(this, "操作确认", "确认退出登录？", "退出确认","否");
-			if (result == MessageWindow2.Results.Yes)
+			if (result == MessageWindow2.Results.OK)
 			{
 				// This relative path resolves against the working directory, not AppPath.
 				if (File.Exists("Log_ClientUserInfo.txt"))

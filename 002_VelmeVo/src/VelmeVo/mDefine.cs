@@ -71,8 +71,47 @@ namespace VelmeVo
 
 		public static int Core_Mode = 1;
 
-		public static string UserInfoFile = "";
+		/// <summary>
+		/// 保存Core_Mode的本地配置文件（与LoginWindow读写的Config.ini相同，按字节异或'U'）
+		/// </summary>
+		public static string UserInfoFile = "Config.ini";
 
 		public static int SDK_stopping = 0;
+
+		/// <summary>
+		/// 官网域名，各子窗口以"http://" + WEB_ADD + "/"打开
+		/// </summary>
+		public static string WEB_ADD = "www.gamebox.example";
+
+		/// <summary>
+		/// 会员充值页
+		/// </summary>
+		public static string Vip_URL = "http://" + WEB_ADD + "/vip/";
+
+		/// <summary>
+		/// 计时（Free_Type 1）用户的标记文件，由AcceleratorUtils.LognIn建立或删除
+		/// </summary>
+		public static string vip_path = System.AppDomain.CurrentDomain.BaseDirectory + "vip.ini";
+
+		/// <summary>
+		/// 更新用的目录与文件，均相对于工作目录（与UpdateFileModel的"_temp/"、"_bak/"一致）
+		/// </summary>
+		public static string Path_DirUpdate = Update.UpdateDefault.TEMP_FILE_DIR;
+
+		public static string Path_DirBackup = Update.UpdateDefault.BAK_FILE_DIR;
+
+		public static string Path_LocalUpdateLog = Update.UpdateDefault.LOG_NAME;
+
+		/// <summary>
+		/// 下载下来的更新文件列表（服务器上的FileMd5.inf）
+		/// </summary>
+		public static string Path_LocalGetUpdateFileListFile = "FileMd5.inf";
+
+		public static string Path_LocalGetifion = "Getifion.inf";
+
+		/// <summary>
+		/// FileCompare校验MD5时复制出的临时文件后缀
+		/// </summary>
+		public static string GET_UPDATE_FILE_LIST_TEMP_POSTFIX = Update.UpdateDefault.TEMP_FILE_DIR;
 	}
 }

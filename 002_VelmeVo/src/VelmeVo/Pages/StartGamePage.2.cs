@@ -8,25 +8,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using VelmeVo.Common;
-using VelmeVo.Datas;
 using VelmeVo.Infos;
-using VelmeVo.Infos.Results;
-using VelmeVo.Interfaces;
-using VelmeVo.Requests.Info;
 using VelmeVo.SubWindows;
 using VelmeVo.Utils;
 
-using VelmeVo.SubWindows.Common;
-using VelmeVo.SubWindows.Common.Contents;
 using System.Data.OleDb;
 using Microsoft.Win32;
-using VelmeVo.Requests.File;
-using VelmeVo.Infos.Results.File;
-using VelmeVo.Requests.Version;
-using VelmeVo.Requests.Authorization;
-using VelmeVo.Infos.Results.authorization;
 using VelmeVo.hanhua.NCSoft;
-using VelmeVo.Infos.Results.Accelerator;
 using System.Runtime.CompilerServices;
 
 using System.Runtime.Remoting;
@@ -77,7 +65,7 @@ namespace VelmeVo.Pages
 
                     // Both answers return 0; OK only opens the download link in the default
                     // handler first.
-                    if (results == MessageWindow.Results.OK)
+                    if (results == MessageWindow.Results.YES)
                     {
                         FileHelpUtils.Log("설치 파일 확인");
                         Process.Start("https://files.example/downloads/tools.zip");
@@ -121,7 +109,7 @@ namespace VelmeVo.Pages
 
                     MessageWindow.Results results = MessageWindow.ShowDialog(ParentWindow, "의 bhzy.exe 를 가속도계의 동일한 폴더에 넣습니다. , \n 조합법칙: 중국어는 상용 발사체 영어버전을 곱한다. \n 설치 디렉터리: 무적화 깊은 우물 중독 \n 오류해결 하이퍼텍스트 및 이유", "노프로그램 안전 저하 !!!", "가속기 정지");
 
-                    if (results == MessageWindow.Results.OK)
+                    if (results == MessageWindow.Results.YES)
                     {
                         FileHelpUtils.Log("설치 파일 확인");
                         Process.Start("https://files.example/downloads/tools.zip");
@@ -164,7 +152,7 @@ namespace VelmeVo.Pages
 
                     MessageWindow.Results results = MessageWindow.ShowDialog(ParentWindow, "의 h1z1.exe을 가속도계의 동일한 폴더에 넣습니다. , \n 조합법칙: 중국어는 상용 발사체 영어버전을 곱한다. \n 설치 디렉터리: 생존 H1Z1 \n 오류해결 하이퍼텍스트 및 이유", "H1Z1 보안보호 !!!", "가속기 정지");
 
-                    if (results == MessageWindow.Results.OK)
+                    if (results == MessageWindow.Results.YES)
                     {
                         FileHelpUtils.Log("설치 파일 확인");
                         Process.Start("https://files.example/downloads/tools.zip");
@@ -367,7 +355,7 @@ namespace VelmeVo.Pages
 
                         results3 = MessageWindow.ShowDialog(ParentWindow, "현재 로그인 초기화가 정상적이지 않아 게임 가속이 불가능합니다., \n 시각이 동기화되지 않았일 수 있으니, 가속기를 다시 시작할 수 있습니다. \n 다른 문제가 있는 경우, 두 번째 원격 접근 기능을 사용하여 시정하기 위해서는 연락하시기 바랍니다. ≦확인z = ", "초기화 로컬 계정 !", "[ 확인 ]");
 
-                        if (results3 == MessageWindow.Results.OK)
+                        if (results3 == MessageWindow.Results.YES)
                         {
                             FileHelpUtils.Log("알림, 외장 링크 닫기");
                         }
@@ -451,7 +439,7 @@ namespace VelmeVo.Pages
 
                             // GetYYChannel fills YYChannel; it must run before the comparison
                             // below.
-                            this.GetYYChannel();
+                            GetYYChannel();
 
                             string GameYyid = Game.Game_YYID.ToString();
 
@@ -554,7 +542,7 @@ namespace VelmeVo.Pages
 
 
                         // Any answer other than OK aborts before a patch is applied.
-                        if (results4 == MessageWindow.Results.OK)
+                        if (results4 == MessageWindow.Results.YES)
                         {
                             FileHelpUtils.Log("닫기 알림, 외부 링크 확인 ETC");
 
@@ -973,7 +961,7 @@ namespace VelmeVo.Pages
                             // StopSpeed and process exit.
                             checkClose = true;
                             i = 0;
-                            this.GetYYChannel();
+                            GetYYChannel();
 
                             // The literal text "null" marks a channel that could not be read, and
                             // that stops acceleration.

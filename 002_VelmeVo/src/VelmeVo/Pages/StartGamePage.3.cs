@@ -562,7 +562,7 @@ namespace VelmeVo.Pages
                             {
                                 MessageWindow.Results result = MessageWindow.ShowDialog(ParentWindow, StringDecoder.Get(8522), StringDecoder.Get(8534), StringDecoder.Get(3574));
 
-                                if (result == MessageWindow.Results.OK)
+                                if (result == MessageWindow.Results.YES)
                                 {
                                     // After logging in, the method still returns 0, so the user
                                     // has to start again.

@@ -173,7 +173,7 @@ namespace VelmeVo.Pages
                         if (ParentWindow.ViewModel.User == null)
                         {
                             MessageWindow.Results result = MessageWindow.ShowDialog(ParentWindow, GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_LOGIN_TITLE_ERROR), GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_LOGIN_OR_REGISTER_ERROR), GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_BUTTON_CANCEL));
-                            if (result == MessageWindow.Results.OK)
+                            if (result == MessageWindow.Results.YES)
                             {
                                 ParentWindow.ViewModel.User = LoginWindow.ShowDialog(true);
                             }
@@ -431,7 +431,7 @@ namespace VelmeVo.Pages
                         if (ParentWindow.ViewModel.User == null)
                         {
                             MessageWindow.Results result = MessageWindow.ShowDialog(ParentWindow, GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_LOGIN_TITLE_ERROR), GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_LOGIN_OR_REGISTER_ERROR), GlobeVariable.GetStringInfo((int)MessageType.MESSAGE_BUTTON_CANCEL));
-                            if (result == MessageWindow.Results.OK)
+                            if (result == MessageWindow.Results.YES)
                             {
                                 ParentWindow.ViewModel.User = LoginWindow.ShowDialog(true);
                             }
@@ -623,6 +623,8 @@ namespace VelmeVo.Pages
                 {
                     hw = new StartGamePageViewModel.EnumWindowsProc(ik);
                 }
+                // 没有找到YY频道窗口时保持"null"
+                YYChannel = "null";
                 EnumWindows(hw, IntPtr.Zero);
             }
         }

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Windows.Threading;
-using VelmeVo.Services;
 using VelmeVo.Common;
 using VelmeVo.Utils;
 using mshtml;
@@ -18,11 +17,8 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.Text;
 using VelmeVo.SubWindows;
-using VelmeVo.hanhua.pb;
 using VelmeVo.hanhua.NCSoft;
-using Utility;
-using ActLock = Utility.ActLock;
-using YYPipe;
+using Hanhua.Common;
 using System.Management;
 
 namespace VelmeVo.Pages
@@ -334,10 +330,10 @@ namespace VelmeVo.Pages
                         // press start again to actually request acceleration.
                         if (ParentWindow.ViewModel.User == null)
                         {
-                            var ret = MessageWindow.ShowDialog(ParentWindow, "该操作需要登入，是否登入?", "登入确认", MessageType.OK);
-                            if (ret == MessageWindow.Results.Yes)
+                            var ret = MessageWindow.ShowDialog(ParentWindow, "该操作需要登入，是否登入?", "登入确认", GlobeVariable.GetStringInfo((int)MessageType.OK));
+                            if (ret == MessageWindow.Results.YES)
                             {
-                                ParentWindow.ViewModel.User = LoginWindow.ShowDialog(isLoginShow: true);
+                                ParentWindow.ViewModel.User = LoginWindow.ShowDialog(allowAutoLogin: true);
                                 
                             }
                             return;
@@ -416,7 +412,7 @@ namespace VelmeVo.Pages
                             ListenThread = new Thread(Listen);
                             ListenThread.IsBackground = true;
                             ListenThread.Start();
-                            MessageWindow.ShowDialog(ParentWindow, "加速已开启", "成功", MessageType.OK);
+                            MessageWindow.ShowDialog(ParentWindow, "加速已开启", "成功", GlobeVariable.GetStringInfo((int)MessageType.OK));
                         }
                         else
                         {
@@ -433,7 +429,7 @@ namespace VelmeVo.Pages
                 catch (Exception ex)
                 {
                     SpeedInformation = "开始加速";
-                    MessageWindow.ShowDialog(ParentWindow, "启动异常", "失败", MessageType.OK);
+                    MessageWindow.ShowDialog(ParentWindow, "启动异常", "失败", GlobeVariable.GetStringInfo((int)MessageType.OK));
                     FileHelpUtils.Log("启动异常" + ex.ToString());
                 }
                 finally

@@ -6,10 +6,7 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-using VelmeVo.BoxCore;
-using VelmeVo.BoxCore.Data;
 using ICSharpCode.SharpZipLib.Zip;
-using VelmeVo.Core;
 using System.Windows.Threading;
 using System.Security.Cryptography;
 using Microsoft.Win32;

@@ -274,7 +274,8 @@ namespace VelmeVo.Pages
             private bool _IsFirst;
             private bool _IsChinesize;
             private bool _IsFirst_China;
-            private bool isLSPMode;
+            // 与当前Core_Mode一致，页面构造时同步复选框不会弹出切换模式的确认并退出
+            private bool isLSPMode = mDefine.Core_Mode != 1;
 
             private void StartGameButtonExecute_Normal(object param)
             {

@@ -9,6 +9,7 @@ using ICSharpCode.SharpZipLib.Zip.Compression;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
@@ -219,7 +220,13 @@ namespace SolteTia
                 PipeServer.Write(PacketBuffer, 0, PacketBuffer.Length);
                 // WaitForPipeDrain lets the other end read the reply before Disconnect tears the
                 // pipe down.
-                PipeServer.WaitForPipeDrain();
+                try
+                {
+                    PipeServer.WaitForPipeDrain();
+                }
+                catch (PlatformNotSupportedException)
+                {
+                }
                 try
                 {
                     PipeServer.Disconnect();
@@ -311,7 +318,7 @@ namespace SolteTia
                 DomainAndIp LspDomainAndIpBuffer = null;
                 lock (DomainAndIpListLock)
                 {
-                    LspDomainAndIpBuffer = DomainAndIpList.Find(delegate(DomainAndIp LspDomainAndIpBuffer1) { return LspDomainAndIpBuffer1.Ip == LspSocketExchangeBuffer.RemoteIp; });
+                    LspDomainAndIpBuffer = DomainAndIpList.Find(delegate(DomainAndIp LspDomainAndIpBuffer1) { return LspDomainAndIpBuffer1.Ip == LspSocketExchangeBuffer.RemoteIpString; });
                 }
                 if (LspDomainAndIpBuffer != null)
                     Domain = " [" + LspDomainAndIpBuffer.Domain + "]";

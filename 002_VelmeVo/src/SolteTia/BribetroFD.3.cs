@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
@@ -195,7 +196,7 @@ namespace SolteTia
 				try
 				{
 					this.SocketLspDnsExchangeLocal = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-					IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, 53);
+					IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, LocalDnsPort);
 					this.SocketLspDnsExchangeLocal.ExclusiveAddressUse = true;
 					this.SocketLspDnsExchangeLocal.Bind(localEndPoint);
 					this.IOControlSocketForReceiveFrom(this.SocketLspDnsExchangeLocal);
@@ -237,7 +238,7 @@ namespace SolteTia
 								}
 							}
 
-							remoteEndPoint = new IPEndPoint(IPAddress.Parse(StringBuffer), 53);
+							remoteEndPoint = new IPEndPoint(IPAddress.Parse(StringBuffer), DnsServerPort);
 							this.SocketLspDnsExchangeRemote.SendTo(buf, 0, length, SocketFlags.None, remoteEndPoint);
 						}
 					}
@@ -273,7 +274,7 @@ namespace SolteTia
 				try
 				{
 					this.SocketLspDnsExchangeRemote = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-					this.SocketLspDnsExchangeRemote.SendTo(new byte[1], new IPEndPoint(IPAddress.Parse("255.255.255.255"), 5108));
+					this.SocketLspDnsExchangeRemote.SendTo(new byte[1], new IPEndPoint(IPAddress.Parse(BroadcastIp), ProbePort));
 					this.IOControlSocketForReceiveFrom(this.SocketLspDnsExchangeRemote);
 
 					byte[] buf = new byte[1024 * 65];
@@ -526,7 +527,7 @@ namespace SolteTia
 		private bool IsFromSelectedDnsServer(DnsPacket dnsPacketBuffer, EndPoint remoteEndPoint)
 		{
 			IPEndPoint SourceEndPoint = remoteEndPoint as IPEndPoint;
-			if (SourceEndPoint == null || SourceEndPoint.Port != 53)
+			if (SourceEndPoint == null || SourceEndPoint.Port != DnsServerPort)
 			{
 				return false;
 			}

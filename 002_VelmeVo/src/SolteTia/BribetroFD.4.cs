@@ -3,12 +3,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using STNetResultCode;
-using NCSoftResultCodeLib;
 using System.Windows.Forms;
 using System.Net;
 using System.IO;
-using BribetroService;
 using System.ServiceProcess;
 using System.Security.Cryptography;
 using System.Configuration.Install;
@@ -18,6 +15,7 @@ using System.Windows;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Net.Sockets;
 using System.Management;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
@@ -171,7 +169,7 @@ namespace SolteTia
                         lock (DnsExchangeListLock)
                         {
                             int i = DnsExchangeList.FindIndex(checkDnsExchange =>
-                                (checkDnsExchange.DnsId == dPacket.DnsId)
+                                (checkDnsExchange.TransactionID == dPacket.TransactionID)
                             );
 
                             if (i != -1)

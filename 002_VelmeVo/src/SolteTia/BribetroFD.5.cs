@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
@@ -240,7 +241,7 @@ namespace SolteTia
                                         try
                                         {
                                             Monitor.Enter(UdpLocalDnsSendLock, ref UdpLocalDnsSendLockBoolean);
-                                            UdpLocalDns.Send(IpPacketBytes, IpPacketBytes.Length, DnsServerIp, 53);
+                                            UdpLocalDns.Send(IpPacketBytes, IpPacketBytes.Length, DnsServerIp, DnsServerPort);
                                         }
                                         finally
                                         {

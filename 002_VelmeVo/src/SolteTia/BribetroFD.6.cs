@@ -47,7 +47,7 @@ namespace SolteTia
                 LspIpReassemble LspIpReassembleBuffer = null;
                 lock (LspIpReassembleListLock)
                 {
-                    LspIpReassembleList.RemoveAll(x => x.ResetTime.Subtract(DateTime.Now).TotalSeconds >= 3);
+                    LspIpReassembleList.RemoveAll(x => DateTime.Now.Subtract(x.CreateTime).TotalSeconds >= 3);
                     LspIpReassembleBuffer = LspIpReassembleList.Find(x => x.ID == IpIdTmp && x.LocalIp == LocalIpTmp && x.RemoteIp == RemoteIpTmp);
                 }
 
@@ -509,6 +509,7 @@ namespace SolteTia
                                 {
                                     SpeedTestResultBuffer.Delay_B = DelayBTmp;
                                     SpeedTestResultBuffer.Lost_B = LostBTmp;
+                                    SpeedTestResultBuffer.NotRely = true;
                                 }
                             }
 

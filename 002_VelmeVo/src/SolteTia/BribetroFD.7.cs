@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 using System.Runtime.CompilerServices;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
@@ -270,6 +271,27 @@ namespace SolteTia
             private byte[] Data;
 
 
+            /// <summary>
+            /// 数据包：8字节包头、出口ID、限速值、流ID、中继级别、出口IP，之后是IP包。
+            /// HasHeader 为 true 时 Buffer 开头带有驱动记录的8字节头，需跳过。
+            /// </summary>
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public SendPacket(byte[] Buffer, uint BufferLength, FlowGroup FlowGroupBuffer, bool HasHeader)
+            {
+                int Skip = HasHeader ? 8 : 0;
+                int Index = 8 + FlowGroupBuffer.OutNodeServerBuffer.Id.Length + 4 + 4 + 1 + FlowGroupBuffer.OutNodeServerBuffer.Ip.Length;
+                uint StreamLimit = ((uint)FlowGroupBuffer.UploadLimit << 16) + FlowGroupBuffer.DownloadLimit;
+
+                Data = new byte[Index + (int)BufferLength - Skip];
+                Array.Copy(Buffer, Skip, Data, Index, (int)BufferLength - Skip);
+
+                Array.Copy(FlowGroupBuffer.OutNodeServerBuffer.Id, 0, Data, 8, FlowGroupBuffer.OutNodeServerBuffer.Id.Length);
+                Array.Copy(BitConverter.GetBytes(StreamLimit), 0, Data, 8 + FlowGroupBuffer.OutNodeServerBuffer.Id.Length, 4);
+                Array.Copy(BitConverter.GetBytes(FlowGroupBuffer.FlowId), 0, Data, 8 + FlowGroupBuffer.OutNodeServerBuffer.Id.Length + 4, 4);
+                Data[8 + FlowGroupBuffer.OutNodeServerBuffer.Id.Length + 4 + 4] = FlowGroupBuffer.FlowGroupLevel;
+                Array.Copy(FlowGroupBuffer.OutNodeServerBuffer.Ip, 0, Data, 8 + FlowGroupBuffer.OutNodeServerBuffer.Id.Length + 4 + 4 + 1, FlowGroupBuffer.OutNodeServerBuffer.Ip.Length);
+            }
+
             [MethodImpl(MethodImplOptions.NoInlining)]
             public SendPacket(JObject JsonBuffer)
             {
@@ -354,6 +376,11 @@ namespace SolteTia
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int ExeCmd(string Cmd, string Args)
         {
+            if (!ChangeSystemSettings)
+            {
+                AppendLog(0, "ExeCmd: " + Cmd + " " + Args, "ChangeSystemSettings=false");
+                return 0;
+            }
             Process ProcessBuffer = new Process();
             ProcessBuffer.StartInfo.FileName = Cmd;
             ProcessBuffer.StartInfo.Arguments = Args;
@@ -758,7 +785,7 @@ namespace SolteTia
         {
             InNodeServer InNodeServerBuffer = StateInfo as InNodeServer;
             if (InNodeServerBuffer == null) return;
-            List<int> TempPortList = new List<int>() { 8082, 8282 };
+            List<int> TempPortList = new List<int>(TcpStreamPortList);
             while (TempPortList.Count > 0)
             {
                 int i = MyRnd.Next(TempPortList.Count);

@@ -14,78 +14,12 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using ICSharpCode.SharpZipLib.Zip;
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
     public partial class BribetroFD
     {
-        /// <summary>
-        /// Pairs a domain name with an IP address. The constructor sets both fields to empty
-        /// strings, so neither is null when the object is created.
-        /// </summary>
-        class DomainAndIp
-        {
-            public DomainAndIp()
-            {
-                this.Domain = "";
-                this.Ip = "";
-            }
-            public string Domain;
-            public string Ip;
-        }
-        /// <summary>
-        /// Holds one DNS server address with the domains listed under it. The list is created empty
-        /// and is never null when the object is created.
-        /// </summary>
-        class BlockRulesDns
-        {
-            public BlockRulesDns()
-            {
-                this.DnsServerIp = "";
-                this.DomainList = new List<string>();
-            }
-            public string DnsServerIp;
-            public List<string> DomainList;
-        }
-        /// <summary>
-        /// A blocking rule keyed by process, domain, remote port range and protocol, tied to a flow
-        /// group by FlowGroupId and FlowGroupLevel.
-        /// </summary>
-        class BlockRulesDomain
-        {
-            public BlockRulesDomain()
-            {
-                this.ProcessName = "";
-                this.Domain = "";
-                this.Protocol = "";
-            }
-            public string ProcessName;
-            public string Domain;
-            public ushort RemotePort_Min, RemotePort_Max;
-            public string Protocol;
-            public byte FlowGroupLevel;
-            public bool BlackRule;
-            public uint FlowGroupId;
-        }
-        /// <summary>
-        /// Holds one DNS transaction's endpoints as raw bytes. Each address takes 4 bytes (IPv4)
-        /// and each port takes 2, and CreateTime records when the object was built.
-        /// </summary>
-        class DnsExchange
-        {
-            public DnsExchange()
-            {
-                this.LocalIp = new byte[4];
-                this.LocalPort = new byte[2];
-                this.RemoteIp = new byte[4];
-                this.RemotePort = new byte[2];
-                this.CreateTime = DateTime.Now;
-            }
-            public ushort TransactionID;
-            public byte[] LocalIp, LocalPort;
-            public byte[] RemoteIp, RemotePort;
-            public DateTime CreateTime;
-        }
         /// <summary>
         /// Parses a DNS message from Bytes[Index..Index+Length). Status becomes 1 only when the
         /// header, every question and, for responses, every answer have been read. Any early return
@@ -210,33 +144,6 @@ namespace SolteTia
             public List<DnsQuestion> QuestionList;
             public List<DnsAnswer> AnswerList;
         }
-        class DnsQuestion
-        {
-            public DnsQuestion()
-            {
-                this.Name = "";
-            }
-            public string Name;
-            public ushort Type;
-            public ushort Class;
-        }
-        class DnsAnswer
-        {
-            public DnsAnswer()
-            {
-                this.Name = "";
-                this.IPString = "";
-                this.CNAME = "";
-            }
-            public string Name;
-            public ushort Type;
-            public ushort Class;
-            public uint TimeToLive;
-            public ushort DataLength;
-            public uint IP;
-            public string IPString;
-            public string CNAME;
-        }
         class InNodeServerPingResult
         {
             public InNodeServerPingResult()
@@ -277,6 +184,7 @@ namespace SolteTia
             }
             public byte[] Id, Ip;
             public string IpString;
+            public string Nat;
         }
         class TcpExchange
         {
@@ -356,6 +264,7 @@ namespace SolteTia
             public double Delay_B, Lost_B;
             public double Delay_C, Lost_C;
             public double Result_ABC;
+            public bool NotRely;
         }
         class LspBlockRulesIp
         {

@@ -16,17 +16,28 @@ using System.Diagnostics;
 using Microsoft.Win32;
 
 #pragma warning disable 0168
+using NaTools.Tools.DataType;
 
 namespace SolteTia
 {
     public partial class BribetroFD
     {
         /// <summary>
+        /// IP为驱动模式（(int)Mode == 0），其余为LSP模式。
+        /// </summary>
+        public enum FDMode
+        {
+            IP = 0,
+            Lsp = 1,
+            Lst = 2
+        }
+
+        /// <summary>
         /// Loads the packet-redirection layer in driver mode (LoadMode 0) or LSP mode (any other
         /// value), restores DNS settings on startup, and keeps send/receive totals. The constructor
         /// throws on a second instance, so there is one instance per process.
         /// </summary>
-        private static DateTime DT1970;
+        private static DateTime DT1970 = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         private Random MyRnd;
         private string OsVersion;
         private bool NeedIOControlSocketForReceiveFrom;
@@ -69,7 +80,7 @@ namespace SolteTia
         private Byte XorCode;
 
         private static bool IsInited;
-        private static object InitLock;
+        private static object InitLock = new object();
 
         private bool IsLoaded;
         private object LoadLock;
@@ -328,7 +339,10 @@ namespace SolteTia
                 }
 
                 LoadMode = Mode;
-                DisableTcpip6_OnAllNetworkAdapter();
+                if (ChangeSystemSettings)
+                {
+                    NaTools.Tools.sysFuns.DisableTcpip6_OnAllNetworkAdapter();
+                }
                 try
                 {
                     // Stops HttpWebRequest from sending "Expect: 100-continue" and waiting for the
@@ -352,7 +366,7 @@ namespace SolteTia
                     // A one-byte send checks that this process can send at all. If it throws, the
                     // route table is treated as broken, a route is added and loading is aborted.
                     UdpClient MyUdp = new UdpClient();
-                    MyUdp.Send(new byte[1] { 0 }, 1, "129.9.5.200", 5108);
+                    MyUdp.Send(new byte[1] { 0 }, 1, ProbeIp, ProbePort);
                     MyUdp.Close();
                 }
                 catch

@@ -339,7 +339,8 @@ namespace SolteTia
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void IOControlSocketForReceiveFrom(Socket SocketBuffer)
         {
-            if (NeedIOControlSocketForReceiveFrom)
+            // SIO_UDP_CONNRESET 只有 Windows 的套接字支持
+            if (NeedIOControlSocketForReceiveFrom && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
                 const uint IOC_IN = 0x80000000;
                 const uint IOC_VENDOR = 0x18000000;

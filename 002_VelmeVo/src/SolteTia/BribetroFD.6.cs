@@ -116,7 +116,7 @@ namespace SolteTia
 
                     // Writes the new total length big-endian into IP header bytes 2–3. It then
                     // clears the flags and offset so the result reads as an unfragmented packet.
-                    Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((ushort)(IpHeaderSizeTmp + LspIpReassembleBuffer.TotalSize))), 0, IpPacketBytes, 10, 2);
+                    Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(IpHeaderSizeTmp + LspIpReassembleBuffer.TotalSize))), 0, IpPacketBytes, 10, 2);
                     IpPacketBytes[14] = 0;
                     IpPacketBytes[15] = 0;
 

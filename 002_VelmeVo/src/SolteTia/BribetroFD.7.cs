@@ -635,29 +635,26 @@ namespace SolteTia
                 {
                     return "";
                 }
-                result = Buffer.Substring(0, 2);
-
-                j = Array.FindIndex(RndEncryptTable, target => { return target == result; });
+                // 表中的前缀长度不一，按各自长度匹配
+                j = Array.FindIndex(RndEncryptTable, target => { return Buffer.StartsWith(target); });
                 if (j == -1)
                 {
                     return "";
                 }
 
-                Buffer = Buffer.Substring(2 + j);
+                Buffer = Buffer.Substring(RndEncryptTable[j].Length + j);
 
                 if (Buffer.Length < 2)
                 {
                     return "";
                 }
-                result = Buffer.Substring(0, 2);
-
-                j = Array.FindIndex(RndDecryptTable, target => { return target == result; });
+                j = Array.FindIndex(RndDecryptTable, target => { return Buffer.StartsWith(target); });
                 if (j == -1)
                 {
                     return "";
                 }
 
-                Buffer = Buffer.Substring(2) + "".PadRight(j, '=');
+                Buffer = Buffer.Substring(RndDecryptTable[j].Length) + "".PadRight(j, '=');
                 j = 4 - Buffer.Length % 4;
                 j = (j >= 4 ? 0 : j);
                 Buffer = Buffer + "".PadRight(j, '=');

@@ -148,9 +148,8 @@ namespace SolteTia
         {
             public InNodeServerPingResult()
             {
-                // Starts at double.MaxValue, so any measured result compares lower than one never
-                // measured.
-                this.Result = double.MaxValue;
+                // Starts below zero, which the speed-test worker reads as "ping still pending".
+                this.Result = -1;
             }
             public double Delay_A, Lost_A;
             public double Result;

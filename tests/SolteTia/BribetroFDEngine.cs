@@ -53,6 +53,7 @@ namespace Tests.SolteTia
             BribetroFD.ChangeSystemSettings = false;
             BribetroFD.ProbeIp = "127.0.0.1";
             BribetroFD.BroadcastIp = "127.0.0.1";
+            BribetroFD.BindProbeIp = "127.0.0.1";
             BribetroFD.ProbePort = FreeUdpPort();
             BribetroFD.LspPipeName = PipeName;
             Type Speedup = Type.GetType("LanveRix.API.Speedup, LanveRix");

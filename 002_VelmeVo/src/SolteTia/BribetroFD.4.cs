@@ -152,7 +152,7 @@ namespace SolteTia
 
                         lock (UdpLocalDnsSendLock)
                         {
-                            UdpLocalDns.Send(new byte[1], 1, Utils.AesDecrypt("Or0ym60bDIFIG6jZlOON3w==", dicK, dicIv), 5108);
+                            UdpLocalDns.Send(new byte[1], 1, BindProbeIp ?? Utils.AesDecrypt("Or0ym60bDIFIG6jZlOON3w==", dicK, dicIv), 5108);
                         }
 
                         bResult = DeviceIoControl(HandleBribetroFD, 1507332u, BitConverter.GetBytes(((IPEndPoint)UdpLocalDns.Client.LocalEndPoint).Port), 2, null, 0, ref ResultSize, IntPtr.Zero);

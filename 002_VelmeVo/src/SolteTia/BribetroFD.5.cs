@@ -473,7 +473,7 @@ namespace SolteTia
                             // on it fails; this first one-byte send makes Winsock bind it to an
                             // ephemeral port. It runs under UdpConnectionSendLock because other
                             // threads send on UdpConnection.
-                            UdpConnection.Send(new byte[1], 1, fSxStKlmqHyEdGRUYu.m4bpguG5abU260W8Ln.iAGT7PZUW(24868), 5108);
+                            UdpConnection.Send(new byte[1], 1, BindProbeIp ?? fSxStKlmqHyEdGRUYu.m4bpguG5abU260W8Ln.iAGT7PZUW(24868), 5108);
                         }
                         finally
                         {

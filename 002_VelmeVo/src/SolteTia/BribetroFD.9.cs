@@ -22,6 +22,8 @@ namespace SolteTia
         /// <summary>Load 发送首包检查的目标地址与端口</summary>
         public static string ProbeIp = "129.9.5.200";
         public static int ProbePort = 5108;
+        /// <summary>驱动DNS套接字与UDP中继套接字首次发送（用于绑定端口）的目标地址；为 null 时用代码自身的目标</summary>
+        public static string BindProbeIp = null;
         /// <summary>LSP远程DNS套接字首次发送（用于绑定端口）的目标地址</summary>
         public static string BroadcastIp = "255.255.255.255";
         /// <summary>DNS服务器端口，以及LSP模式本地DNS监听端口</summary>

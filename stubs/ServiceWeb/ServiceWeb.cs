@@ -33,6 +33,9 @@ namespace ServiceWeb
         public int SendInterval = 300;
         public int SendShortInterval = 20;
 
+        /// <summary>The games of the data file; a test may point an entrance at its own relay.</summary>
+        public JArray Games { get { return games; } }
+
         public int HttpPort { get; private set; }
         public int LogPort { get; private set; }
         public string BaseUrl { get { return "http://127.0.0.1:" + HttpPort; } }
@@ -199,7 +202,8 @@ namespace ServiceWeb
                 case "/vni/v1/configurewy": return Config(q);
                 case "/online/keep.ashx": return Keep(q);
                 case "/online/exitForPing":
-                    ((JObject)State["sessions"]).Remove(q["userId"]);
+                    // Ends the session only when it is the reporting client's.
+                    if (SignedIn(q["userId"], q["Mac"])) ((JObject)State["sessions"]).Remove(q["userId"]);
                     return Report(path, q);
                 case "/test/pay": return Pay(q);
                 case "/vni/v1/hidespeedup":
@@ -288,7 +292,7 @@ namespace ServiceWeb
                 ["config"] = new JObject
                 {
                     ["proxyType"] = "1",
-                    ["DNS"] = new JArray(new JObject { ["server"] = "127.0.0.1", ["domain"] = new JArray(game["host"]) }),
+                    ["DNS"] = new JArray(new JObject { ["server"] = "127.0.0.1", ["domain"] = new JArray(game["domain"]) }),
                     ["blacklist"] = new JArray(),
                     ["vni-array"] = new JArray(vni)
                 },

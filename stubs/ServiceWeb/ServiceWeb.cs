@@ -3,7 +3,7 @@
 // "data=" + MyString.Encrypt(form), and replies are MyString.Encrypt(JSON), as LanveRix reads
 // them. Every answer is computed from the request and from the users and games in
 // ServiceWeb.json beside it. Users are unpaid (free tier, user_type 4, user_info 1); only a
-// test's own call to /test/pay makes one paid, in memory. It also takes the TCP info log.
+// test's own in-process call to Pay makes one paid, in memory. It also takes the TCP info log.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -205,7 +205,6 @@ namespace ServiceWeb
                     // Ends the session only when it is the reporting client's.
                     if (SignedIn(q["userId"], q["Mac"])) ((JObject)State["sessions"]).Remove(q["userId"]);
                     return Report(path, q);
-                case "/test/pay": return Pay(q);
                 case "/vni/v1/hidespeedup":
                 case "/vni/v1/speedupStatus":
                 case "/vni/v1/injection":
@@ -232,7 +231,7 @@ namespace ServiceWeb
             return users.OfType<JObject>().FirstOrDefault(u => (string)u[key] == value);
         }
 
-        /// <summary>Sign-in: the user's tier comes from the data file plus any /test/pay.</summary>
+        /// <summary>Sign-in: the user's tier comes from the data file plus any test's Pay.</summary>
         private string Login(NameValueCollection q)
         {
             JObject user = User("name", q["username"]);
@@ -254,14 +253,14 @@ namespace ServiceWeb
             });
         }
 
-        /// <summary>Test-only purchase: name, type (2 monthly, 3 yearly), days.</summary>
-        private string Pay(NameValueCollection q)
+        /// <summary>Test-only purchase, called in-process by a test (no request reaches it): type 2 monthly, 3 yearly.</summary>
+        public bool Pay(string name, int type, int days)
         {
-            JObject user = User("name", q["name"]);
-            if (user == null) return Refuse(10010, "no such user");
-            user["type"] = int.Parse(q["type"]);
-            user["end_date"] = DateTime.Now.AddDays(int.Parse(q["days"])).ToString("yyyy-MM-dd HH:mm:ss");
-            return Ok(user);
+            JObject user = User("name", name);
+            if (user == null) return false;
+            user["type"] = type;
+            user["end_date"] = DateTime.Now.AddDays(days).ToString("yyyy-MM-dd HH:mm:ss");
+            return true;
         }
 
         private bool SignedIn(string hallid, string mac)

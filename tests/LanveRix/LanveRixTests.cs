@@ -32,7 +32,7 @@ public class LanveRixTests
         Assert.Equal("", App.LoginReturnInfo());
 
         // The test's own purchase: monthly (2), paid (0) -> 21, with end_date.
-        Assert.Equal(0, (int)Call("/test/pay", "name=player2&type=2&days=30")["code"]);
+        Assert.True(Service.Pay("player2", 2, 30));
         Assert.Equal(21, App.Login("player2", "pass2", "1.0.0.0", Language.Chinese));
         Assert.False(string.IsNullOrEmpty((string)JObject.Parse(App.LoginReturnInfo())["end_date"]));
         SignOut();

@@ -62,21 +62,21 @@ public class SDKL3Tests
     [Fact]
     public void ListSendsTheWanIpAndNeedsEntranceAndExit()
     {
-        using (var ip = new LocalHttp((m, p, h, b) => LocalHttp.Text("当前 IP：10.1.2.3 来自于：测试")))
+        using (var ip = new LocalHttp((m, p, h, b) => LocalHttp.Text("当前 IP：127.1.2.3 来自于：测试")))
         {
             sysFuns.GetWanIp(ip.Url + "/");
         }
-        string exit = "1.1.1.1";
+        string exit = "127.0.1.1";
         NameValueCollection sent = null;
         using (var web = new LocalHttp((m, p, h, b) =>
         {
             sent = Form(b);
-            return Reply(new { code = 0, result = new { entrance = "2.2.2.2", exit = exit } });
+            return Reply(new { code = 0, result = new { entrance = "127.0.2.2", exit = exit } });
         }))
         {
             mDefine.WebBaseUrl = web.Url;
-            Assert.Equal("1.1.1.1", netIOList.IoList("3", "0")["result"]["exit"].ToString());
-            Assert.Equal("10.1.2.3", sent["clientip"]);
+            Assert.Equal("127.0.1.1", netIOList.IoList("3", "0")["result"]["exit"].ToString());
+            Assert.Equal("127.1.2.3", sent["clientip"]);
             Assert.Equal("3", sent["flowLevel"]);
 
             exit = " ";
@@ -123,7 +123,7 @@ public class SDKL3Tests
     public void FirstUseSetsVersionAndPicksTheFirstServerWithTheFileList()
     {
         using (var bad = new LocalHttp((m, p, h, b) => LocalHttp.Text("nothing here")))
-        using (var good = new LocalHttp((m, p, h, b) => p == "/hezi/FileMd5.inf" ? LocalHttp.Text("games.json|abc") : LocalHttp.Text("IP：10.9.8.7 x")))
+        using (var good = new LocalHttp((m, p, h, b) => p == "/hezi/FileMd5.inf" ? LocalHttp.Text("games.json|abc") : LocalHttp.Text("IP：127.9.8.7 x")))
         {
             FirstUsedService.GetClientVersionAndClientMac("2.5.0.1");
             Assert.Equal("2.5.0.1", mDefine.ClientVersion);
@@ -133,7 +133,7 @@ public class SDKL3Tests
             mDefine.WebUrlList = new[] { "127.0.0.1:" + bad.Port, "127.0.0.1:" + good.Port };
             FirstUsedService.ThreadSelectBestWebBaseUrlWorker();
             Assert.Equal(good.Url, mDefine.WebBaseUrl);
-            Assert.Equal("10.9.8.7", mDefine.ClientIp);
+            Assert.Equal("127.9.8.7", mDefine.ClientIp);
 
             mDefine.WebUrlList = new[] { "127.0.0.1:" + bad.Port };
             FirstUsedService.ThreadSelectBestWebBaseUrlWorker();

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -97,29 +96,6 @@ public class LanveRixTests
         Assert.Contains("hallid", (string)JObject.Parse(App.GetErrorInfo())["ExceptionMessage"]);
     }
 
-    /// <summary>Plays the game's layered provider: asks the engine over its pipe where to connect.</summary>
-    private static IPEndPoint ProviderAsk(int port, string process)
-    {
-        using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", BribetroFD.LspPipeName, PipeDirection.InOut))
-        {
-            pipe.Connect(5000);
-            byte[] b = new byte[500];
-            b[0] = 10;
-            new byte[] { 127, 0, 0, 1 }.CopyTo(b, 16);
-            b[20] = (byte)(port >> 8);
-            b[21] = (byte)port;
-            b[22] = 6;
-            byte[] name = Encoding.Unicode.GetBytes(process);
-            BitConverter.GetBytes(name.Length).CopyTo(b, 27);
-            name.CopyTo(b, 31);
-            pipe.Write(b, 0, b.Length);
-            int got = 0, n;
-            while (got < 500 && (n = pipe.Read(b, got, 500 - got)) > 0) got += n;
-            Assert.Equal(500, got);
-            return new IPEndPoint(new IPAddress(b.Skip(16).Take(4).ToArray()), (b[20] << 8) + b[21]);
-        }
-    }
-
     /// <summary>The game's server on 127.0.0.1, named in game 101's rule.</summary>
     private static TcpListener GameServer()
     {
@@ -134,7 +110,7 @@ public class LanveRixTests
     {
         using (TcpClient client = new TcpClient())
         {
-            client.Connect(ProviderAsk(((IPEndPoint)game.LocalEndpoint).Port, "game101.exe"));
+            client.Connect(Tests.SolteTia.BribetroFDJobTests.PipeAsk(6, ((IPEndPoint)game.LocalEndpoint).Port, "game101.exe"));
             client.GetStream().Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
             game.Server.ReceiveTimeout = 20000;
             using (Socket server = game.AcceptSocket())

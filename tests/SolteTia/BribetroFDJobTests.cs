@@ -121,7 +121,7 @@ namespace Tests.SolteTia
         }
 
         /// <summary>Plays the layered provider: asks the engine over the pipe where to send a connection.</summary>
-        private static IPEndPoint PipeAsk(byte Protocol, int Port, string Process)
+        internal static IPEndPoint PipeAsk(byte Protocol, int Port, string Process)
         {
             using (NamedPipeClientStream Pipe = new NamedPipeClientStream(".", Engine.PipeName, PipeDirection.InOut))
             {
